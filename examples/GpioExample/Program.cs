@@ -32,7 +32,7 @@ namespace GpioExample
                 port = GpioPortInterfaceControl.GetThumbKingFtdiDeviceInterface(new GpioPort(1), deviceId);
                 port.ServerDownEvent += () => Console.WriteLine("port: ThumbKing gone");
                 port.ServerUpEvent += () => Console.WriteLine("port: ThumbKing back");
-                port.GPIOSetMode(0x0F, 0x01);
+                port.GPIOSetMode(0x0F, 0x0F);
                 Console.WriteLine("port 1 mode: 0x{0:X2}", port.GPIOGetMode());
                 port.GPIOSetPins(0x05);
                 port.GPIOClearPins(0x01);

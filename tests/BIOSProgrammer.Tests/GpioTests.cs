@@ -25,11 +25,12 @@ namespace BIOSProgrammer.Tests
         public void PortInterfaceSetsModeAndPins()
         {
             IGpioPort port = OpenPort(1);
-            port.GPIOSetMode(0x0F, 0x01);
-            Assert.Equal(0xF0u, port.GPIOGetMode());
+            port.GPIOSetMode(0x0F, 0x0F);
+            port.GPIOSetMode(0x01, 0x00);
+            Assert.Equal(0x0Eu, port.GPIOGetMode());
             port.GPIOSetPins(0x05);
             port.GPIOClearPins(0x01);
-            Assert.Equal(0xF4u, port.GPIOGetPins());
+            Assert.Equal(0xF5u, port.GPIOGetPins());
             GpioPortInterfaceControl.CloseCloseInterface(port);
         }
 
@@ -46,7 +47,7 @@ namespace BIOSProgrammer.Tests
         public void ReadPortReturnsWrittenSamplesUntilPurged()
         {
             IGpioPort port = OpenPort(0);
-            port.GPIOSetMode(0xFF, 0x01);
+            port.GPIOSetMode(0xFF, 0xFF);
             port.GPIOSetPins(0x03);
             port.GPIOClearPins(0x02);
             int count = 0;
@@ -86,7 +87,7 @@ namespace BIOSProgrammer.Tests
             GpioPin pin = new GpioPin(0, PortHighLow.Low, 0);
             pins.Lock();
             port.Lock();
-            foreach (Action call in new Action[] { () => pins.SetPin(pin), () => port.GPIOGetPins() })
+            foreach (Action call in new Action[] { () => pins.SetPin(pin), () => port.GPIOGetPins(), ftdiPort.SetBusy })
             {
                 ftdiPort.SetBusy();
                 Task task = Task.Run(call);
@@ -95,8 +96,13 @@ namespace BIOSProgrammer.Tests
                 Assert.True(task.Wait(5000));
             }
             pins.Unlock();
-            ftdiPort.SetBusy();
-            Assert.True(Task.Run(() => pins.SetPin(pin)).Wait(5000));
+            port.Unlock();
+            Assert.True(Task.Run(() => { pins.SetPin(pin); port.GPIOSetMode(0, 0); }).Wait(5000));
+            pins.Lock();
+            Task locked = Task.Run(() => pins.SetPin(pin));
+            Assert.False(locked.Wait(300));
+            ftdiPort.ReleaseBusy();
+            Assert.True(locked.Wait(5000));
             GpioPinInterfaceConrol.CloseInterface(pins);
             GpioPortInterfaceControl.CloseCloseInterface(port);
             HardwareDeviceManagerInterfaceControl.CloseDeviceIntrerface(device, Id);
@@ -120,6 +126,7 @@ namespace BIOSProgrammer.Tests
             string devices = File.ReadAllText("ftd2xx-devices.txt");
             IGpioPin pins = GpioPinInterfaceConrol.GetThumbKingFtdiDeviceInterface(Id);
             IGpioPort port = OpenPort(1);
+            Assert.Throws<Exception>(() => OpenPort(2));
             CountdownEvent down = new CountdownEvent(2), up = new CountdownEvent(2);
             pins.ServerDownEvent += () => down.Signal();
             port.ServerDownEvent += () => down.Signal();

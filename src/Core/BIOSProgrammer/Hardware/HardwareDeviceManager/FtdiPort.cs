@@ -63,6 +63,10 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
         {
             lock (busyLock)
             {
+                while (isBusy)
+                {
+                    Monitor.Wait(busyLock);
+                }
                 isBusy = true;
             }
         }

@@ -73,9 +73,9 @@ namespace Intel.GALDETRO.Services.Gpio
             try
             {
                 device = HardwareDeviceManagerInterfaceControl.GetDevice(DeviceType.FTDI, deviceId);
+                accessPort = device.GetDevice().FtdiPorts[gpioPort.PortNumber];
                 device.ServerUpEvent += ftdiDevice_ServerUpEvent;
                 device.ServerDownEvent += ftdiDevice_ServerDownEvent;
-                accessPort = device.GetDevice().FtdiPorts[gpioPort.PortNumber];
                 this.gpioPort = gpioPort;
             }
             catch (Exception e)
@@ -132,19 +132,22 @@ namespace Intel.GALDETRO.Services.Gpio
                     }
                     GPIOGetMode();
                     byte direction = (byte)(bitMask & 0xff);
-                    direction = (byte)~(GPIO_direction & ~direction);
+                    direction = (byte)((GPIO_direction & ~direction) | (direction & (byte)pinMode));
                     accessPort.DeviceHandler.SetBitMode(direction, 0x01);
+                    GPIO_direction = direction;
                 }
             }
             finally
             {
-                accessPort.ReleaseBusy();
+                if (isLocked)
+                {
+                    accessPort.ReleaseBusy();
+                }
             }
         }
 
         public UInt32 GPIOGetMode()
         {
-            accessPort.DeviceHandler.GetPinStates(ref GPIO_direction);
             return GPIO_direction;
         }
 

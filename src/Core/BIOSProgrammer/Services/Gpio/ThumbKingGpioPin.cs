@@ -121,7 +121,10 @@ namespace Intel.GALDETRO.Services.Gpio
             }
             finally
             {
-                accessPorts[pin.PortNumber].ReleaseBusy();
+                if (isLocked)
+                {
+                    accessPorts[pin.PortNumber].ReleaseBusy();
+                }
             }
         }
 
@@ -138,7 +141,10 @@ namespace Intel.GALDETRO.Services.Gpio
             }
             finally
             {
-                accessPorts[pin.PortNumber].ReleaseBusy();
+                if (isLocked)
+                {
+                    accessPorts[pin.PortNumber].ReleaseBusy();
+                }
             }
         }
 
@@ -156,7 +162,10 @@ namespace Intel.GALDETRO.Services.Gpio
             }
             finally
             {
-                accessPorts[pin.PortNumber].ReleaseBusy();
+                if (isLocked)
+                {
+                    accessPorts[pin.PortNumber].ReleaseBusy();
+                }
             }
         }
 
@@ -178,7 +187,10 @@ namespace Intel.GALDETRO.Services.Gpio
             }
             finally
             {
-                accessPorts[pin.PortNumber].ReleaseBusy();
+                if (isLocked)
+                {
+                    accessPorts[pin.PortNumber].ReleaseBusy();
+                }
             }
         }
         #endregion
