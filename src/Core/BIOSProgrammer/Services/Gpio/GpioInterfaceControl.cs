@@ -6,8 +6,7 @@ namespace Intel.GALDETRO.Services.Gpio
     {
         public static IGpioPort GetThumbKingFtdiDeviceInterface(GpioPort gpioPort, string deviceId = null)
         {
-            IGpioPort gPio = null;
-            gPio = new ThumbKingFtdiDevice(deviceId);            
+            IGpioPort gPio = new ThumbKingFtdiDevice(deviceId);
             gPio.Open(gpioPort);
             return gPio;
         }

@@ -172,7 +172,7 @@ namespace Intel.GALDETRO.Services.Gpio
                     status = device.GetDevice().FtdiPorts[gpioPort.PortNumber].DeviceHandler.Write(new byte[] { value }, 1, ref writeBytes);
                     if (status == FTDI2XX.FT_STATUS.FT_OK)
                     {
-                        GPIO_state = (byte)value;
+                        GPIO_state = value;
                     }
                     else
                     {
@@ -212,7 +212,7 @@ namespace Intel.GALDETRO.Services.Gpio
                     status = device.GetDevice().FtdiPorts[gpioPort.PortNumber].DeviceHandler.Write(ref buffer, 1, ref writeBytes);
                     if (status == FTDI2XX.FT_STATUS.FT_OK)
                     {
-                        GPIO_state = (byte)value;
+                        GPIO_state = value;
                     }
                     else
                     {
